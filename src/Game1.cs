@@ -156,7 +156,7 @@ namespace Game2D {
             KeyboardState keyboardState = Keyboard.GetState();
             if (keyboardState.IsKeyDown(Keys.Escape))
                 this.Exit();
-            if (keyboardState.IsKeyDown(Keys.F4))
+            if (keyboardState.IsKeyDown(Keys.F4) && previousKeyboardState.IsKeyUp(Keys.F4))
                 graphics.ToggleFullScreen();
             if (keyboardState.IsKeyDown(Keys.Left))
                 cannon.rotation -= MAX_ENEMY_HEIGHT;
@@ -210,9 +210,10 @@ namespace Game2D {
                             // sprite and is 60 pixels narrower and shorter than the sprite.
                             Rectangle tailRect = new Rectangle((int)tail.position.X + 60, (int)tail.position.Y + 60, tail.sprite.Width - 60, tail.sprite.Height - 60);
                             if (cballRect1.Intersects(tailRect)) {
-                                // A tail that is already falling still stops the search but scores
-                                // nothing. The ball stays alive after a cut.
-                                if (tail.alive) {
+                                // A tail that is already falling, or one left hidden after the game
+                                // ends, still stops the search but scores nothing. The ball stays
+                                // alive after a cut.
+                                if (tail.alive && gameMode == 0) {
                                     cutTails++;
                                     soundBank.PlayCue("monkey_grito");
                                     // Bingo plays on every fifth cut: 5, 10, 15 and so on.

@@ -179,6 +179,9 @@ namespace Game2D.Tests {
         public void F4TogglesFullScreen() {
             Frame(Keys.F4);
             Assert.True(Field<GraphicsDeviceManager>("graphics").IsFullScreen);
+            // Held down, it does not toggle again.
+            Frame(Keys.F4);
+            Assert.True(Field<GraphicsDeviceManager>("graphics").IsFullScreen);
         }
 
         [Fact]
