@@ -187,7 +187,7 @@ namespace Game2D.Tests {
         [Fact]
         public void EscEndsTheProcess() {
             using var process = Process.Start("dotnet", "Game2D.dll");
-            var search = Process.Start(new ProcessStartInfo("timeout", "30 xdotool search --sync --pid " + process.Id) { RedirectStandardOutput = true });
+            var search = Process.Start(new ProcessStartInfo("timeout", "30 xdotool search --sync --onlyvisible --pid " + process.Id) { RedirectStandardOutput = true });
             string window = search.StandardOutput.ReadLine();
             Process.Start("xdotool", "keydown --window " + window + " Escape").WaitForExit();
             Assert.True(process.WaitForExit(20000));
