@@ -57,6 +57,10 @@ namespace Game2D {
         /// Horizontal speed in pixels per update, applied as negative so monkeys move left.
         /// </summary>
         const float MAX_ENEMY_VELOCITY = 5.0f, MIN_ENEMY_VELOCITY = 1.0f;
+        /// <summary>
+        /// Radians the cannon turns per update, for an arrow key or a full stick deflection.
+        /// </summary>
+        const float CANNON_ROTATION_STEP = 0.1f;
 
         /// <summary>
         /// Fraction of the viewport size. At 1024 by 768 the score is drawn at about (10, 8).
@@ -145,9 +149,8 @@ namespace Game2D {
 
             // Allows the cannon to rotate (small delta) with analogic sticks
             GamePadState gamePadState = GamePad.GetState(PlayerIndex.One);
-            // Stick deflection scales the step. MAX_ENEMY_HEIGHT doubles as the 0.1-radian
-            // rotation step, which the arrow keys also use.
-            cannon.rotation += gamePadState.ThumbSticks.Left.X * MAX_ENEMY_HEIGHT;
+            // Stick deflection scales the step that the arrow keys also use.
+            cannon.rotation += gamePadState.ThumbSticks.Left.X * CANNON_ROTATION_STEP;
             // Fires only on the update where A goes down, so holding it fires no more balls.
             if (gamePadState.Buttons.A == ButtonState.Pressed && previousGamePadState.Buttons.A == ButtonState.Released)
                 FireCannonBall();
@@ -159,9 +162,9 @@ namespace Game2D {
             if (keyboardState.IsKeyDown(Keys.F4) && previousKeyboardState.IsKeyUp(Keys.F4))
                 graphics.ToggleFullScreen();
             if (keyboardState.IsKeyDown(Keys.Left))
-                cannon.rotation -= MAX_ENEMY_HEIGHT;
+                cannon.rotation -= CANNON_ROTATION_STEP;
             if (keyboardState.IsKeyDown(Keys.Right))
-                cannon.rotation += MAX_ENEMY_HEIGHT;
+                cannon.rotation += CANNON_ROTATION_STEP;
             if (keyboardState.IsKeyDown(Keys.Space) && previousKeyboardState.IsKeyUp(Keys.Space))
                 FireCannonBall();
 
