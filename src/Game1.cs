@@ -139,8 +139,8 @@ namespace Game2D {
 
         protected override void Update(GameTime gameTime) {
             // Allows the game to exit
-            GamePadState currentGamePadState = GamePad.GetState(PlayerIndex.One);
-            if (currentGamePadState.Buttons.Back == ButtonState.Pressed)
+            GamePadState gamePadState = GamePad.GetState(PlayerIndex.One);
+            if (gamePadState.Buttons.Back == ButtonState.Pressed)
                 this.Exit();
 
             // End game after enough monkeys have passed
@@ -148,7 +148,6 @@ namespace Game2D {
                 gameMode = 1;
 
             // Allows the cannon to rotate (small delta) with analogic sticks
-            GamePadState gamePadState = GamePad.GetState(PlayerIndex.One);
             // Stick deflection scales the step that the arrow keys also use.
             cannon.rotation += gamePadState.ThumbSticks.Left.X * CANNON_ROTATION_STEP;
             // Fires only on the update where A goes down, so holding it fires no more balls.
