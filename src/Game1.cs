@@ -205,13 +205,13 @@ namespace Game2D {
                     else {
                         // The hit box is shrunk by 10 pixels on each side so only the body of the
                         // ball counts.
-                        Rectangle cballRect1 = new Rectangle((int)cball.position.X + 10, (int)cball.position.Y + 10, cball.sprite.Width - 20, cball.sprite.Height - 20);
+                        Rectangle cballRect = new Rectangle((int)cball.position.X + 10, (int)cball.position.Y + 10, cball.sprite.Width - 20, cball.sprite.Height - 20);
                         // Checks for collision with tails
                         foreach (GameObject tail in tails) {
                             // The tail hit box starts 60 pixels in from the top-left corner of the
                             // sprite and is 60 pixels narrower and shorter than the sprite.
                             Rectangle tailRect = new Rectangle((int)tail.position.X + 60, (int)tail.position.Y + 60, tail.sprite.Width - 60, tail.sprite.Height - 60);
-                            if (cballRect1.Intersects(tailRect)) {
+                            if (cballRect.Intersects(tailRect)) {
                                 // A tail that is already falling, or one left hidden after the game
                                 // ends, still stops the search but scores nothing. The ball stays
                                 // alive after a cut.
